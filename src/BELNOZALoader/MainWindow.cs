@@ -192,7 +192,7 @@ namespace BELNOZALoader {
             FirmwareLoader fwl = null;
 
             // For a module type with no loader, nothing happens and the UI is left as it is.
-            if (mModuleType == ModuleType.BELNOZA311) {
+            if (mModuleType == ModuleType.BELNOZA311G) {
                 fwl = new FirmwareLoaderBelnoza311();
             } else if (mModuleType == ModuleType.SYTAREN) {
                 fwl = new VelveNix.sytaren.FirmwareLoaderSytaren();
