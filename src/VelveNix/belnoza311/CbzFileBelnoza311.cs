@@ -168,11 +168,11 @@ namespace VelveNix.belnoza311
 
                 zip.Save();
 
-                // This also deletes inputs that were given as bare names, since those were used in
-                // place rather than copied.
-                File.Delete(nBootloaderFilename);
-                File.Delete(nApplicationFilename);
-                File.Delete(nFirmwareFilename);
+                // Only the copies are deleted. Inputs given as bare names were used in place and
+                // stay.
+                if (nBootloaderFilename != bootloaderFile) File.Delete(nBootloaderFilename);
+                if (nApplicationFilename != applicationBinFile) File.Delete(nApplicationFilename);
+                if (nFirmwareFilename != firmwareFile) File.Delete(nFirmwareFilename);
                 File.Delete(CbzFile.FilesFile);
             }
             return true;

@@ -707,7 +707,7 @@ namespace VelveNix.sytaren
             Guid id = Guid.NewGuid();
             // The temp directory is named by a new GUID and created relative to the current
             // directory.
-            string strtempdirname = id + @"\";
+            string strtempdirname = id + Path.DirectorySeparatorChar.ToString();
             Directory.CreateDirectory(strtempdirname);
 
             // Create zip object
