@@ -164,11 +164,13 @@ public class SmartSerialPort : SerialPort {
 	/// <summary>
 	/// Tries rates from fastest to slowest, and the first one the port accepts wins; this only
 	/// tests whether the driver takes the rate, not whether the module answers at it. Falls back to
-	/// 57600, and reopens at the old rate only if the port was open on entry.
+	/// 57600, and reopens at the old rate, in the old receive mode, only if the port was open on
+	/// entry.
 	/// </summary>
 	public int GetMaxBaudRate() {
 		int[] bauds = {460800,230400, 115200, 57600};
 		int oldrate = 0;
+		Mode oldmode = this.Mode;
 		int retrate = 0;
 		retrate = 57600; //Default to 57600 baud
 		if (this.IsOpen) {
@@ -192,6 +194,7 @@ public class SmartSerialPort : SerialPort {
 		if (oldrate > 0) {
 			this.BaudRate = oldrate;
 			this.Open();
+			this.Mode = oldmode;
 		}
 		return retrate;
 	}
