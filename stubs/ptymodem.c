@@ -7,6 +7,9 @@
  * A serial port's receiver also drops what the far end sent while the port was closed, where a
  * pseudo-terminal keeps it: when SerialPort takes a pseudo-terminal for its own (TIOCEXCL, right
  * after opening it), its input is flushed.
+ * (SerialPort on Unix raises DataReceived only while the count of bytes received in all grows
+ * past the most it has seen, so bytes seen there and then dropped by the discard that follows
+ * the opening would leave it deaf until as many more arrive.)
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -16,10 +19,18 @@
 #include <termios.h>
 
 static int lines = TIOCM_CTS | TIOCM_DSR | TIOCM_CD;
+static int (*real_ioctl)(int, unsigned long, void *);
+
+static int pseudo_terminal(int fd)
+{
+    int probe;
+    if (!real_ioctl)
+        real_ioctl = (int (*)(int, unsigned long, void *))dlsym(RTLD_NEXT, "ioctl");
+    return real_ioctl(fd, TIOCMGET, &probe) == -1 && errno == ENOTTY;
+}
 
 int ioctl(int fd, unsigned long request, ...)
 {
-    static int (*real_ioctl)(int, unsigned long, void *);
     va_list ap;
     void *arg;
     int rc;
@@ -31,9 +42,8 @@ int ioctl(int fd, unsigned long request, ...)
         real_ioctl = (int (*)(int, unsigned long, void *))dlsym(RTLD_NEXT, "ioctl");
     rc = real_ioctl(fd, request, arg);
     if (rc == 0 && request == TIOCEXCL) {
-        int probe;
-        if (real_ioctl(fd, TIOCMGET, &probe) == -1 && errno == ENOTTY)
-            tcflush(fd, TCIFLUSH);
+        if (pseudo_terminal(fd))
+            real_ioctl(fd, TCFLSH, (void *)TCIFLUSH);
         return rc;
     }
     if (rc == -1 && errno == ENOTTY) {

@@ -19,10 +19,10 @@ namespace BELNOZALoader.Tests {
         }
 
         private static void AssertBelnozaImagesLoaded(StandIn module, byte[] app, byte[] bgw, LoadRun run) {
+            Assert.Empty(run.Failures);
             Assert.Equal(bgw, module.Load("80000000").Take(bgw.Length));
             Assert.Equal(app, module.Load("0").Take(app.Length));
             Assert.Equal(0, module.Numbers("booted").Last());
-            Assert.Empty(run.Failures);
             Assert.Equal("Firmware download complete! Version: 3.4", run.Statuses.Last());
             Assert.True(run.Synchronizing);
             Assert.True(run.Stopped);
@@ -39,6 +39,7 @@ namespace BELNOZALoader.Tests {
                 run.Loader.LoadFirmware(null);
                 module.Finish();
 
+                Assert.Empty(run.Failures);
                 Assert.Equal(boot, module.Load("bootloader").Take(boot.Length));
                 AssertBelnozaImagesLoaded(module, app, bgw, run);
                 Assert.Equal(new long[] { 0x80000000, 0x80000 }, module.Report.GetProperty("erased")[0].EnumerateArray().Select(e => e.GetInt64()));
@@ -56,6 +57,7 @@ namespace BELNOZALoader.Tests {
                 run.Loader.LoadFirmware(null);
                 module.Finish();
 
+                Assert.Empty(run.Failures);
                 // The ISP writes the image from offset 512 to 0x40000500, then its first 288 bytes
                 // to 0x40000000, and starts it there.
                 Assert.Equal(boot.Skip(512), module.Load("40000500"));
@@ -80,11 +82,11 @@ namespace BELNOZALoader.Tests {
                 run.Loader.LoadFirmware(null);
                 module.Finish();
 
+                Assert.Empty(run.Failures);
                 Assert.Equal(app, module.Load("8008000").Take(app.Length));
                 Assert.Equal(new long[] { 0x08008000 }, module.Numbers("booted"));
                 Assert.Equal(new long[] { 460800 }, module.Numbers("bauds"));
                 Assert.Equal(2, module.Report.GetProperty("erased").GetArrayLength());
-                Assert.Empty(run.Failures);
                 Assert.Equal("Finished.", run.Statuses.Last());
                 Assert.Equal(app.Length, run.Total);
                 Assert.True(run.Progress >= app.Length);
