@@ -157,7 +157,8 @@ class Module:
         self.port.write(b"C")
         data = bytearray()
         expected = 1
-        while True:
+        errors = 0
+        while errors < 10:
             b = self.port.byte(10)
             if b is None:
                 return None
@@ -165,10 +166,12 @@ class Module:
                 self.port.write(bytes([ACK]))
                 return bytes(data)
             if b != SOH:
+                errors += 1
                 continue
             block = self.port.read(132, 2)
             if block is None or block[0] ^ block[1] != 0xFF or \
                     crc16(block[2:130]) != (block[130] << 8 | block[131]):
+                errors += 1
                 self.port.write(bytes([NAK]))
             elif block[0] == expected:
                 data += block[2:130]
@@ -177,7 +180,9 @@ class Module:
             elif block[0] == (expected - 1) & 0xFF:
                 self.port.write(bytes([ACK]))
             else:
+                errors += 1
                 self.port.write(bytes([NAK]))
+        return None
 
     # the module's own bootloader: commands echoed, then answered
     def run_bootloader(self):

@@ -36,7 +36,7 @@ namespace BELNOZALoader.Tests {
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "at")) {
                 LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, LoadingMode.NORMAL, true, true);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
@@ -54,7 +54,7 @@ namespace BELNOZALoader.Tests {
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "lpc")) {
                 LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, LoadingMode.RESCUE, false, true);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
@@ -79,7 +79,7 @@ namespace BELNOZALoader.Tests {
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, path, null, null, null, null, "2.0"));
             using (StandIn module = new StandIn("sytaren", state)) {
                 LoadRun run = new LoadRun(new FirmwareLoaderSytaren(), cbz, module.PortName, mode, true, true);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
@@ -108,7 +108,7 @@ namespace BELNOZALoader.Tests {
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, bootPath, appPath, null, null, null, factoryPath, "2.0"));
             using (StandIn module = new StandIn("sytaren", "stm32")) {
                 LoadRun run = new LoadRun(new FirmwareLoaderSytaren(), cbz, module.PortName, LoadingMode.PRODUCTION, false, false);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
@@ -137,7 +137,7 @@ namespace BELNOZALoader.Tests {
                 fwl.DumpSPIFlash = true;
                 LoadRun run = new LoadRun(fwl, null, module.PortName, LoadingMode.NORMAL, false, false);
                 MemoryStream dump = new MemoryStream();
-                fwl.LoadFirmware(new MemoryStream(boot), dump);
+                run.Go(() => fwl.LoadFirmware(new MemoryStream(boot), dump));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
@@ -150,7 +150,7 @@ namespace BELNOZALoader.Tests {
         [Fact]
         public void APortThatCannotBeOpenedFails() {
             LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), null, "/dev/no-such-port", LoadingMode.NORMAL, false, true);
-            ((FirmwareLoaderBelnoza311)run.Loader).LoadFirmware(new MemoryStream(new byte[10]), null, null);
+            run.Go(() => ((FirmwareLoaderBelnoza311)run.Loader).LoadFirmware(new MemoryStream(new byte[10]), null, null));
             Assert.Equal(new[] { "Failed. Could not open /dev/no-such-port" }, run.Failures);
             Assert.True(run.Stopped);
         }
@@ -164,7 +164,7 @@ namespace BELNOZALoader.Tests {
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, path, null, null, null, null, "2.0"));
             using (StandIn module = new StandIn("sytaren", "off")) {
                 LoadRun run = new LoadRun(new FirmwareLoaderSytaren(), cbz, module.PortName, LoadingMode.NORMAL, false, true);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 Assert.Equal(new[] { "Could not enter AT-mode." }, run.Failures);
                 Assert.True(run.Stopped);
             }
@@ -177,7 +177,7 @@ namespace BELNOZALoader.Tests {
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "at", "--flash-size", "0x40000")) {
                 LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, LoadingMode.NORMAL, true, true);
-                run.Loader.LoadFirmware(null);
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Equal(new[] { "Failed to erase flash memory. Stopping..." }, run.Failures);
@@ -189,7 +189,7 @@ namespace BELNOZALoader.Tests {
         [Fact]
         public void ALoadWithoutAPackageFails() {
             LoadRun run = new LoadRun(new FirmwareLoaderSytaren(), "/no/such/file.cbz", "/dev/no-such-port", LoadingMode.NORMAL, false, true);
-            run.Loader.LoadFirmware(null);
+            run.Go(() => run.Loader.LoadFirmware(null));
             Assert.Equal(new[] { "No cbz file set." }, run.Failures);
             Assert.True(run.Stopped);
         }

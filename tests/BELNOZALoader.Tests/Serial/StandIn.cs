@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using SerialLib;
 using VelveNix;
 using Xunit;
@@ -93,6 +94,16 @@ namespace BELNOZALoader.Tests {
                 Statuses.Add(e.statusMsg);
                 if (e.smode == StatusMode.FAILED) Failures.Add(e.statusMsg);
             };
+        }
+
+        /// <summary>
+        /// Runs the load on a thread of its own, as MainWindow does, and fails when it hangs.
+        /// </summary>
+        public void Go(Action load) {
+            Thread thread = new Thread(() => load());
+            thread.IsBackground = true;
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the load did not end");
         }
 
         public static string TempDir() {
