@@ -8,10 +8,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// Packages are made in the current directory and the program keeps one settings file, so the
-// tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace BELNOZALoader.Tests {
     /// <summary>
     /// Runs test code on one thread that owns every window, as the program's own UI thread does,
@@ -84,28 +80,6 @@ namespace BELNOZALoader.Tests {
                 if (c is T) yield return (T)(object)c;
                 foreach (T inner in Controls<T>(c)) yield return inner;
             }
-        }
-
-        /// <summary>
-        /// A fresh folder made the current directory, where the package makers put their copies.
-        /// </summary>
-        public static string TempDir() {
-            string dir = Path.Combine(Path.GetTempPath(), "cbztest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            Directory.SetCurrentDirectory(dir);
-            return dir;
-        }
-
-        /// <summary>
-        /// An image of random bytes, in a folder of its own below dir: a package maker copies its
-        /// inputs into the current directory.
-        /// </summary>
-        public static string WriteFile(string dir, string name, int size, int seed) {
-            byte[] data = new byte[size];
-            new Random(seed).NextBytes(data);
-            string path = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "images")).FullName, name);
-            File.WriteAllBytes(path, data);
-            return path;
         }
     }
 }

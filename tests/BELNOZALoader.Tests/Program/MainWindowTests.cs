@@ -17,7 +17,7 @@ namespace BELNOZALoader.Tests {
 
         private static string SytarenPackage(string dir, string version) {
             string cbz = Path.Combine(dir, "sytaren.cbz");
-            Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, Gui.WriteFile(dir, "app.bin", 1000, 1),
+            Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, Files.WriteFile(dir, "app.bin", 1000, 1),
                 null, null, null, null, version));
             return cbz;
         }
@@ -51,11 +51,11 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void APackageShowsItsModuleAndVersionAndEnablesLoading() {
-            string dir = Gui.TempDir();
+            string dir = Files.TempDir();
             string sytaren = SytarenPackage(dir, "2.1");
             string belnoza = Path.Combine(dir, "belnoza.cbz");
-            Assert.True(CbzFileBelnoza311.CreateCBZFile(belnoza, Gui.WriteFile(dir, "b", 10, 1),
-                Gui.WriteFile(dir, "a", 10, 2), Gui.WriteFile(dir, "f", 10, 3), "3.4"));
+            Assert.True(CbzFileBelnoza311.CreateCBZFile(belnoza, Files.WriteFile(dir, "b", 10, 1),
+                Files.WriteFile(dir, "a", 10, 2), Files.WriteFile(dir, "f", 10, 3), "3.4"));
             Gui.Run(() => {
                 using (MainWindow w = new MainWindow(sytaren)) {
                     Label info = Gui.Get<Label>(w, "lbl_fileInfo");
@@ -78,11 +78,11 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void ABadFileOrAnUnknownModuleShowsRedAndDisablesLoading() {
-            string dir = Gui.TempDir();
+            string dir = Files.TempDir();
             string good = SytarenPackage(dir, "1");
             string notCbz = Path.Combine(dir, "sytaren.zip");
             File.Copy(good, notCbz);
-            string notZip = Gui.WriteFile(dir, "junk.cbz", 300, 4);
+            string notZip = Files.WriteFile(dir, "junk.cbz", 300, 4);
             string unknown = ManifestOnlyPackage(dir, "other.cbz", "module:OTHER\r\nversion:1\r\n");
             Gui.Run(() => {
                 using (MainWindow w = new MainWindow(good)) {
@@ -107,7 +107,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void AdvancedDialogOkChangesTheSettingsAndCancelDoesNot() {
-            string cbz = SytarenPackage(Gui.TempDir(), "1");
+            string cbz = SytarenPackage(Files.TempDir(), "1");
             Gui.Run(() => {
                 Settings.SerialSettings = null;
                 using (MainWindow w = new MainWindow(cbz)) {
@@ -136,7 +136,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void RescueModeDisablesTheBaudRateAndAdvancedSettings() {
-            string cbz = SytarenPackage(Gui.TempDir(), "1");
+            string cbz = SytarenPackage(Files.TempDir(), "1");
             Gui.Run(() => {
                 using (MainWindow w = new MainWindow(cbz)) {
                     Gui.Get<RadioButton>(w, "rb_RescueMode").Checked = true;
@@ -167,7 +167,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void ALoadSavesPathSerialSettingsAndMaximizeForTheNextStart() {
-            string cbz = SytarenPackage(Gui.TempDir(), "1");
+            string cbz = SytarenPackage(Files.TempDir(), "1");
             Gui.Run(() => {
                 Settings.SerialSettings = null;
                 using (MainWindow w = new MainWindow(cbz)) {

@@ -15,10 +15,10 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void ABelnozaPackageReadsBackItsManifestAndImages() {
-            string dir = Gui.TempDir();
-            string boot = Gui.WriteFile(dir, "boot.bin", 700, 1);
-            string app = Gui.WriteFile(dir, "app.bin", 5000, 2);
-            string bgw = Gui.WriteFile(dir, "radio.bgw", 3000, 3);
+            string dir = Files.TempDir();
+            string boot = Files.WriteFile(dir, "boot.bin", 700, 1);
+            string app = Files.WriteFile(dir, "app.bin", 5000, 2);
+            string bgw = Files.WriteFile(dir, "radio.bgw", 3000, 3);
             string cbz = Path.Combine(dir, "fw.cbz");
 
             Assert.True(CbzFileBelnoza311.CreateCBZFile(cbz, boot, app, bgw, "3.4"));
@@ -38,10 +38,10 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void ASytarenPackageReadsBackItsManifestAndImages() {
-            string dir = Gui.TempDir();
+            string dir = Files.TempDir();
             string[] files = new string[6];
             for (int i = 0; i < 6; i++) {
-                files[i] = Gui.WriteFile(dir, "image" + i + ".bin", 1000 + 300 * i, i);
+                files[i] = Files.WriteFile(dir, "image" + i + ".bin", 1000 + 300 * i, i);
             }
             string cbz = Path.Combine(dir, "fw.cbz");
 
@@ -63,7 +63,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void BareNamedInputsSurviveTheBelnozaMaker() {
-            string dir = Gui.TempDir();
+            string dir = Files.TempDir();
             File.WriteAllBytes("boot.bin", new byte[] { 1, 2, 3 });
             File.WriteAllBytes("app.bin", new byte[] { 4, 5 });
             File.WriteAllBytes("radio.bgw", new byte[] { 6 });
@@ -79,14 +79,14 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void MissingInputsBadFilesAndTheModuleEntryAreHandled() {
-            string dir = Gui.TempDir();
-            string boot = Gui.WriteFile(dir, "boot.bin", 10, 1);
+            string dir = Files.TempDir();
+            string boot = Files.WriteFile(dir, "boot.bin", 10, 1);
             Assert.False(CbzFileBelnoza311.CreateCBZFile(Path.Combine(dir, "fw.cbz"), boot,
                 Path.Combine(dir, "missing.bin"), boot, "1"));
             Assert.False(File.Exists(Path.Combine(dir, "fw.cbz")));
 
             Assert.False(CbzFile.VerifyCbzFile(Path.Combine(dir, "missing.cbz")));
-            Assert.False(CbzFile.VerifyCbzFile(Gui.WriteFile(dir, "junk.cbz", 100, 2)));
+            Assert.False(CbzFile.VerifyCbzFile(Files.WriteFile(dir, "junk.cbz", 100, 2)));
             string noModule = MainWindowTests.ManifestOnlyPackage(dir, "plain.zip", "version:7\r\n");
             Assert.False(CbzFile.VerifyCbzFile(noModule));
 

@@ -10,9 +10,9 @@ namespace BELNOZALoader.Tests {
     public class LoaderTests {
         private static string BelnozaPackage(string dir, out byte[] boot, out byte[] app, out byte[] bgw) {
             string b, a, f;
-            boot = LoadRun.Image(dir, "boot.bin", 1500, 1, out b);
-            app = LoadRun.Image(dir, "app.bin", 5000, 2, out a);
-            bgw = LoadRun.Image(dir, "radio.bgw", 3000, 3, out f);
+            boot = Files.Image(dir, "boot.bin", 1500, 1, out b);
+            app = Files.Image(dir, "app.bin", 5000, 2, out a);
+            bgw = Files.Image(dir, "radio.bgw", 3000, 3, out f);
             string cbz = Path.Combine(dir, "fw.cbz");
             Assert.True(CbzFileBelnoza311.CreateCBZFile(cbz, b, a, f, "3.4"));
             return cbz;
@@ -31,7 +31,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void BelnozaNormalModeLoadsBootloaderRadioFirmwareAndApplication() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             byte[] boot, app, bgw;
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "at")) {
@@ -49,7 +49,7 @@ namespace BELNOZALoader.Tests {
         }
             [Fact]
         public void BelnozaRescueModeSendsTheBootloaderByIspThenLoadsTheImages() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             byte[] boot, app, bgw;
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "lpc")) {
@@ -72,9 +72,9 @@ namespace BELNOZALoader.Tests {
         [InlineData("at", LoadingMode.NORMAL)]
         [InlineData("bootloader", LoadingMode.RESCUE)]
         public void SytarenNormalAndRescueModeLoadTheApplication(string state, LoadingMode mode) {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             string path;
-            byte[] app = LoadRun.Image(dir, "app.bin", 4000, 5, out path);
+            byte[] app = Files.Image(dir, "app.bin", 4000, 5, out path);
             string cbz = Path.Combine(dir, "fw.cbz");
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, path, null, null, null, null, "2.0"));
             using (StandIn module = new StandIn("sytaren", state)) {
@@ -96,14 +96,14 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void SytarenProductionModeWritesAndProtectsBootloaderAndFactorySettings() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             string bootPath, factoryPath, appPath;
-            byte[] boot = LoadRun.Image(dir, "boot.bin", 0x1100, 6, out bootPath);
+            byte[] boot = Files.Image(dir, "boot.bin", 0x1100, 6, out bootPath);
             // The bootloader names where the force-boot magic goes, at 0x08000fec.
             BitConverter.GetBytes(0x20000100).CopyTo(boot, 0xfec);
             File.WriteAllBytes(bootPath, boot);
-            byte[] factory = LoadRun.Image(dir, "factory.bin", 600, 7, out factoryPath);
-            byte[] app = LoadRun.Image(dir, "app.bin", 1000, 8, out appPath);
+            byte[] factory = Files.Image(dir, "factory.bin", 600, 7, out factoryPath);
+            byte[] app = Files.Image(dir, "app.bin", 1000, 8, out appPath);
             string cbz = Path.Combine(dir, "fw.cbz");
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, bootPath, appPath, null, null, null, factoryPath, "2.0"));
             using (StandIn module = new StandIn("sytaren", "stm32")) {
@@ -128,10 +128,10 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void DumpingTheSpiFlashWritesTheModulesFlashToTheDumpFile() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             string flashPath, bootPath;
-            byte[] flash = LoadRun.Image(dir, "flash.bin", 0x80000, 9, out flashPath);
-            byte[] boot = LoadRun.Image(dir, "boot.bin", 900, 10, out bootPath);
+            byte[] flash = Files.Image(dir, "flash.bin", 0x80000, 9, out flashPath);
+            byte[] boot = Files.Image(dir, "boot.bin", 900, 10, out bootPath);
             using (StandIn module = new StandIn("belnoza", "at", "--flash", flashPath)) {
                 FirmwareLoaderBelnoza311 fwl = new FirmwareLoaderBelnoza311();
                 fwl.DumpSPIFlash = true;
@@ -157,9 +157,9 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void AModuleThatNeverAnswersAtModeFails() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             string path;
-            LoadRun.Image(dir, "app.bin", 100, 11, out path);
+            Files.Image(dir, "app.bin", 100, 11, out path);
             string cbz = Path.Combine(dir, "fw.cbz");
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, path, null, null, null, null, "2.0"));
             using (StandIn module = new StandIn("sytaren", "off")) {
@@ -172,7 +172,7 @@ namespace BELNOZALoader.Tests {
 
         [Fact]
         public void AnEraseTheModuleRefusesStopsTheLoad() {
-            string dir = LoadRun.TempDir();
+            string dir = Files.TempDir();
             byte[] boot, app, bgw;
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "at", "--flash-size", "0x40000")) {

@@ -9,9 +9,6 @@ using SerialLib;
 using VelveNix;
 using Xunit;
 
-// The package makers work in the current directory, so the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace BELNOZALoader.Tests {
     /// <summary>
     /// Runs stubs/module_standin.py on a pseudo-terminal and reads back what it received.
@@ -104,21 +101,6 @@ namespace BELNOZALoader.Tests {
             thread.IsBackground = true;
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the load did not end");
-        }
-
-        public static string TempDir() {
-            string dir = Path.Combine(Path.GetTempPath(), "loadtest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(dir, "images"));
-            Directory.SetCurrentDirectory(dir);
-            return dir;
-        }
-
-        public static byte[] Image(string dir, string name, int size, int seed, out string path) {
-            byte[] data = new byte[size];
-            new Random(seed).NextBytes(data);
-            path = Path.Combine(dir, "images", name);
-            File.WriteAllBytes(path, data);
-            return data;
         }
     }
 }
