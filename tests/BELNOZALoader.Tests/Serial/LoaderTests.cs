@@ -47,7 +47,7 @@ namespace BELNOZALoader.Tests {
                 Assert.Equal(boot.Length + app.Length + bgw.Length, run.Total);
             }
         }
-            [Fact]
+        [Fact]
         public void BelnozaRescueModeSendsTheBootloaderByIspThenLoadsTheImages() {
             string dir = Files.TempDir();
             byte[] boot, app, bgw;
@@ -64,7 +64,7 @@ namespace BELNOZALoader.Tests {
                 Assert.Equal(boot.Take(288), module.Load("40000000"));
                 Assert.Equal(0x40000000, module.Numbers("booted").First());
                 AssertBelnozaImagesLoaded(module, app, bgw, run);
-                Assert.Contains("/dev/pts/" + module.PortName.Split('/').Last() + " Synchronized!", run.Statuses);
+                Assert.Contains(module.PortName + " Synchronized!", run.Statuses);
             }
         }
 
