@@ -119,8 +119,9 @@ namespace BELNOZALoader {
             cbzExt.Extension = Properties.Resources.CbzFileEnding;
             cbzExt.FullName = "eltaTo firmware file";
             cbzExt.ProperName = "cbz file";
-            // The shell replaces %1 with the path of the file being opened.
-            cbzExt.AddCommand("open", Application.ExecutablePath + " %1");
+            // The shell replaces %1 with the path of the file being opened. Both paths are quoted,
+            // so that spaces in them do not split the command line.
+            cbzExt.AddCommand("open", "\"" + Application.ExecutablePath + "\" \"%1\"");
             updateFileExtMenuItem();
         }
 
@@ -497,15 +498,16 @@ namespace BELNOZALoader {
 
         private void MainWindow_KeyDown(object sender, KeyEventArgs e) {
             
-            // Ctrl+P starts a load in production mode. The form receives keys first because
-            // KeyPreview is set.
+            // Ctrl+P starts a load in production mode, only where Load itself could be clicked. The
+            // form receives keys first because KeyPreview is set; other keys go on to the controls.
             if (e.Modifiers == Keys.Control || e.Modifiers == Keys.ControlKey) {
-                if (e.KeyCode == Keys.P) {
+                if (e.KeyCode == Keys.P && bt_load.Enabled) {
                     productionMode = true;
                     bt_load_Click(null, null);
+                    productionMode = false;
+                    e.Handled = true;
                 }
             }
-            e.Handled = true;
         }
     }
 }

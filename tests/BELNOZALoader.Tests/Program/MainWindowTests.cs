@@ -95,6 +95,12 @@ namespace BELNOZALoader.Tests {
                         Assert.Equal(Color.Red, info.ForeColor);
                         Assert.False(Gui.Get<Button>(w, "bt_load").Enabled);
                     }
+                    // The path box gets its editing keys, and Ctrl+P loads nothing while Load is off.
+                    KeyEventArgs delete = new KeyEventArgs(Keys.Delete);
+                    Gui.Call(w, "OnKeyDown", delete);
+                    Assert.False(delete.Handled);
+                    Gui.Call(w, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.P));
+                    Assert.True(Gui.Get<GroupBox>(w, "gb_FileSelect").Enabled);
                     path.Text = good;
                     path.Text = unknown;
                     Assert.Equal("Unknown module in manifest!", info.Text);
@@ -209,7 +215,7 @@ namespace BELNOZALoader.Tests {
                     Assert.True(item.Checked);
                     using (RegistryKey classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes")) {
                         Assert.Equal("cbz file", classes.OpenSubKey(".cbz").GetValue(""));
-                        Assert.Equal(Application.ExecutablePath + " %1",
+                        Assert.Equal("\"" + Application.ExecutablePath + "\" \"%1\"",
                             classes.OpenSubKey(@"cbz file\shell\open\command").GetValue(""));
                     }
 
