@@ -8,6 +8,11 @@ in rescue mode; the STM32 ROM bootloader of a SYTAREN in production mode. Every 
 from what it receives, into a memory image of the module.
 
     module_standin.py belnoza|sytaren at|bootloader|lpc|stm32|off [--flash FILE] [--flash-size N]
+                      [--refuse KEY]
+
+--refuse stands for a line that garbles one thing: the load to KEY (as the report names loads) is
+answered as a corrupted one, every XModem block with NAK and every ISP checksum with RESEND, and
+the ISP command KEY is not answered.
 
 The first line it prints is the path of the port to open. When its standard input closes it prints
 a JSON report (what was loaded where, erased, protected, booted, and the memory it holds) and ends.
@@ -91,8 +96,9 @@ def number(text):
 
 
 class Module:
-    def __init__(self, port, kind, state, flash_size):
+    def __init__(self, port, kind, state, flash_size, refuse=None):
         self.port = port
+        self.refuse = refuse
         self.kind = kind
         self.state = state
         self.flash_size = flash_size
@@ -143,7 +149,7 @@ class Module:
                 # A BELNOZA311g takes its bootloader by XModem and runs it; a SYTAREN restarts in
                 # the bootloader it holds.
                 if self.kind == "belnoza":
-                    data = self.xmodem_receive()
+                    data = self.xmodem_receive("bootloader")
                     if data is None:
                         return
                     self.load("bootloader", None, data)
@@ -153,7 +159,7 @@ class Module:
             elif command:
                 self.port.write("ERROR\r\n")
 
-    def xmodem_receive(self):
+    def xmodem_receive(self, key):
         self.port.write(b"C")
         data = bytearray()
         expected = 1
@@ -169,7 +175,7 @@ class Module:
                 errors += 1
                 continue
             block = self.port.read(132, 2)
-            if block is None or block[0] ^ block[1] != 0xFF or \
+            if block is None or block[0] ^ block[1] != 0xFF or key == self.refuse or \
                     crc16(block[2:130]) != (block[130] << 8 | block[131]):
                 errors += 1
                 self.port.write(bytes([NAK]))
@@ -206,7 +212,7 @@ class Module:
                 return "OK\r\n"
             if command == "x" and len(args) == 1:
                 address = number(args[0])
-                data = self.xmodem_receive()
+                data = self.xmodem_receive("%X" % address)
                 if data is None:
                     return "ERROR\r\n"
                 self.load("%X" % address, address, data)
@@ -243,6 +249,8 @@ class Module:
             if not words:
                 continue
             command, args = words[0], words[1:]
+            if command == self.refuse:
+                continue
             if command == "U" and len(args) == 1:
                 locked = args[0] != str(LPC_UNLOCK_CODE)
                 self.port.write("16\r\n" if locked else "0\r\n")
@@ -256,7 +264,7 @@ class Module:
                     continue
                 self.port.write("0\r\n")
                 address, length = int(args[0]), int(args[1])
-                self.load("%X" % address, address, self.lpc_receive(length))
+                self.load("%X" % address, address, self.lpc_receive("%X" % address, length))
             elif command == "G" and len(args) == 2:
                 self.port.write("15\r\n" if locked else "0\r\n")
                 if not locked:
@@ -265,7 +273,7 @@ class Module:
             else:
                 self.port.write("1\r\n")
 
-    def lpc_receive(self, length):
+    def lpc_receive(self, key, length):
         """uuencoded lines, a checksum after every 20 lines and after the last."""
         data = bytearray()
         while len(data) < length:
@@ -284,7 +292,7 @@ class Module:
                     break
             checksum = self.port.line()
             self.port.write(checksum + "\r\n")
-            if checksum.strip() == str(sum(group)):
+            if checksum.strip() == str(sum(group)) and key != self.refuse:
                 data += group
                 self.port.write("OK\r\n")
             else:
@@ -412,13 +420,14 @@ def main():
     parser.add_argument("state", choices=["at", "bootloader", "lpc", "stm32", "off"])
     parser.add_argument("--flash", help="file holding the external flash's contents")
     parser.add_argument("--flash-size", type=lambda s: int(s, 0), default=0x80000)
+    parser.add_argument("--refuse")
     args = parser.parse_args()
 
     master, slave = os.openpty()
     # The stand-in keeps its own descriptor of the port, so the pseudo-terminal lives on while the
     # loader closes and reopens it.
     tty.setraw(slave)
-    module = Module(Port(master), args.kind, args.state, args.flash_size)
+    module = Module(Port(master), args.kind, args.state, args.flash_size, args.refuse)
     if args.flash:
         with open(args.flash, "rb") as f:
             module.write_memory(EXTERNAL_FLASH, f.read())

@@ -399,7 +399,8 @@ public class SmartSerialPort : SerialPort {
 		} while (bytesRead == 128);
 		// Raises a progress event once more with the last read count, after all block events.
 		OnXModemSend(new XModemSendEventArgs(bytesRead));
-		bs.Close();
+		// The caller's stream stays open, so that it can be sent again.
+		bs.Flush();
 		return success;
 	}
 

@@ -129,15 +129,16 @@ namespace VelveNix
         /// <returns>true if successful</returns>
         public bool WriteToMemory(System.IO.Stream stream, UInt32 address)
         {
+            Ssp.Mode = Mode.TEXT_MODE;
             string writeStr = String.Format("{0} {1}", xmodemCommand, address.ToString("X"));
             Ssp.WriteLine(writeStr);
 
             // Waits for the end of the echoed command line, then for "C", which an XModem receiver
-            // sends to request a CRC transfer.
+            // sends to request a CRC transfer; a lowercase "c" in other text does not count.
             if (!Ssp.WaitForString("\r"))
                 return false;
 
-            if (!Ssp.WaitForString("C"))
+            if (!Ssp.WaitForString("(?-i)C", true))
                 return false;
             return Ssp.XModemSend(stream);
         }

@@ -82,6 +82,10 @@ namespace VelveNix
                 if (value == null)
                     value = "";
 
+                // The new entry starts a line of its own.
+                if (mManifestFile.Length > 0 && !mManifestFile.EndsWith("\n"))
+                    mManifestFile += "\r\n";
+
                 mManifestFile += String.Format("{0}{1}" + "\r\n", tag, value);
             }
         }

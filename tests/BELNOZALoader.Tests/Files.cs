@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using Xunit;
 
 // The package makers work in the current directory and the program keeps one settings file, so
@@ -33,6 +34,15 @@ namespace BELNOZALoader.Tests {
         public static string WriteFile(string dir, string name, int size, int seed) {
             string path;
             Image(dir, name, size, seed, out path);
+            return path;
+        }
+
+        public static string ManifestOnlyPackage(string dir, string name, string manifest) {
+            string path = Path.Combine(dir, name);
+            using (ZipArchive zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+            using (StreamWriter w = new StreamWriter(zip.CreateEntry("files.txt").Open())) {
+                w.Write(manifest);
+            }
             return path;
         }
     }

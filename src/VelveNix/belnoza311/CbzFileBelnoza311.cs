@@ -110,6 +110,15 @@ namespace VelveNix.belnoza311
                 return false;
             }
 
+            // An input that already sits in the working directory is taken by its bare name, as if
+            // given so: it is used in place, not copied onto itself, and kept.
+            if (Path.GetFullPath(bootloaderFile) == Path.GetFullPath(Path.GetFileName(bootloaderFile)))
+                bootloaderFile = Path.GetFileName(bootloaderFile);
+            if (Path.GetFullPath(applicationBinFile) == Path.GetFullPath(Path.GetFileName(applicationBinFile)))
+                applicationBinFile = Path.GetFileName(applicationBinFile);
+            if (Path.GetFullPath(firmwareFile) == Path.GetFullPath(Path.GetFileName(firmwareFile)))
+                firmwareFile = Path.GetFileName(firmwareFile);
+
             using (ZipFile zip = new ZipFile(filename))
             {
                 string nBootloaderFilename, nApplicationFilename, nFirmwareFilename;

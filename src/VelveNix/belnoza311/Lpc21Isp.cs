@@ -104,7 +104,9 @@ namespace VelveNix.belnoza311
     {
       ssp.Write("K\r\n");
       string k;
-      ssp.WaitForString("K\\r\\n0\\r\\n\\d\\d", new TimeSpan(0, 0, 5), true, out k);
+      // No answer gives null.
+      if (!ssp.WaitForString("K\\r\\n0\\r\\n\\d\\d", new TimeSpan(0, 0, 5), true, out k))
+        return null;
       // The echoed "K\r\n0\r\n" is six characters long, so the two version digits start at index
       // 6.
       return k.Substring(6, 2);
@@ -150,8 +152,8 @@ namespace VelveNix.belnoza311
       if (rtn) rtn = ssp.WaitForString(OK);
       // write
       if (rtn) ssp.Write(frequency);
-      // This runs whatever happened before it, so the return value reflects only this final OK.
-      rtn = ssp.WaitForString(OK, new TimeSpan(0, 0, 3), false, out buffer);
+      // read
+      if (rtn) rtn = ssp.WaitForString(OK, new TimeSpan(0, 0, 3), false, out buffer);
 
       return rtn;
     }
@@ -191,7 +193,7 @@ namespace VelveNix.belnoza311
 
       if (rtn == false) return false;
 
-      SendBuffToRam(sendBuff, sectorLength, address, length);
+      if (!SendBuffToRam(sendBuff, sectorLength, address, length)) return false;
 
       ssp.TextMode(true);
       ssp.Write("W " + 0x40000000 + " " + 288 + "\r\n");
@@ -199,7 +201,9 @@ namespace VelveNix.belnoza311
       rtn = ssp.WaitForString(0 + "\r\n");
       ssp.TextMode(false);
 
-      SendBuffToRam(sendBuff, 0, 0x40000000, 288);
+      if (rtn == false) return false;
+
+      if (!SendBuffToRam(sendBuff, 0, 0x40000000, 288)) return false;
       ssp.TextMode(true);
       // Execution starts at the block written last, and no reply is awaited.
       ssp.Write("G " + 0x40000000 + " A\r\n");
@@ -207,13 +211,16 @@ namespace VelveNix.belnoza311
       return rtn;
     }
 
-    private void SendBuffToRam(char[] sendBuff, int buffOffset, int address, int length)
+    /// <summary>
+    /// Returns false when the chip does not acknowledge a group's checksum with OK.
+    /// </summary>
+    private bool SendBuffToRam(char[] sendBuff, int buffOffset, int address, int length)
     {
       int sendCnt = 0;
       int checksum = 0;
       int MAXLENGTHLINE = 45;
       // Check given values
-      if (buffOffset + length > sendBuff.Length) return;
+      if (buffOffset + length > sendBuff.Length) return false;
 
       int todo = length;
       while (todo > 0)
@@ -249,7 +256,7 @@ namespace VelveNix.belnoza311
           ssp.TextMode(true);
           ssp.Write(checksum + "\r\n");
           ssp.WaitForString(checksum + "\r\n");
-          ssp.WaitForString(OK);
+          if (!ssp.WaitForString(OK)) return false;
           ssp.TextMode(false);
           checksum = 0;
           sendCnt = 0;
@@ -263,10 +270,11 @@ namespace VelveNix.belnoza311
         ssp.TextMode(true);
         ssp.Write(checksum + "\r\n");
         ssp.WaitForString(checksum + "\r\n");
-        ssp.WaitForString(OK);
+        if (!ssp.WaitForString(OK)) return false;
         ssp.TextMode(false);
         checksum = 0;
       }
+      return true;
     }
 
     private string uuDecode(string sBuffer)

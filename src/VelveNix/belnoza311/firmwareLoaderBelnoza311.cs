@@ -57,8 +57,8 @@ namespace VelveNix.belnoza311
         }
 
         /// <summary>
-        /// Thread-pool style entry point; stateinfo is ignored and every exception is swallowed, so
-        /// failures only show up through status events.
+        /// Thread-pool style entry point; stateinfo is ignored and every exception ends the load
+        /// with a failure status, so failures show up through status events.
         /// </summary>
         public override void LoadFirmware(object stateinfo)
         {
@@ -69,13 +69,15 @@ namespace VelveNix.belnoza311
                     this.LoadFirmware(true);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                OnFirmwareDownloadStatus(StatusMode.FAILED, "Failed. " + e.Message);
+                exitFirmwareLoading();
             }
         }
 
         /// <summary>
-        /// Same as the overload above, but for direct calls; exceptions are also swallowed here.
+        /// Same as the overload above, but for direct calls; exceptions are reported the same way.
         /// </summary>
         public void LoadFirmware()
         {
@@ -86,8 +88,10 @@ namespace VelveNix.belnoza311
                     this.LoadFirmware(true);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                OnFirmwareDownloadStatus(StatusMode.FAILED, "Failed. " + e.Message);
+                exitFirmwareLoading();
             }
         }
 
@@ -118,6 +122,7 @@ namespace VelveNix.belnoza311
         /// </summary>
         public void LoadFirmware(Stream bootloader_i, Stream dumpFile_i)
         {
+            DumpSPIFlash = true;
             LoadFirmware(bootloader_i, null, null, dumpFile_i);
         }
 
@@ -222,6 +227,7 @@ namespace VelveNix.belnoza311
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                             "Failed. Please put the module in rescue mode!"));
+                    lpc_download.Close();
                     exitFirmwareLoading();
                     return;
                 }
@@ -233,6 +239,7 @@ namespace VelveNix.belnoza311
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                             "Failed. Could not unlock module!"));
+                    lpc_download.Close();
                     exitFirmwareLoading();
                     return;
                 }
@@ -245,6 +252,7 @@ namespace VelveNix.belnoza311
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                             "Failed. Could not get data from module (bootcode)"));
+                    lpc_download.Close();
                     exitFirmwareLoading();
                     return;
                 }
@@ -255,6 +263,7 @@ namespace VelveNix.belnoza311
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                             "Failed. Could not get data from module (part id)"));
+                    lpc_download.Close();
                     exitFirmwareLoading();
                     return;
                 }
@@ -265,7 +274,14 @@ namespace VelveNix.belnoza311
 
                 // The bootloader goes to RAM only; the images after it are written by the
                 // bootloader once it runs.
-                lpc_download.SendToRam((Stream)bootloader);
+                if (!lpc_download.SendToRam((Stream)bootloader))
+                {
+                    OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
+                            "Failed. Could not send bootloader to module!"));
+                    lpc_download.Close();
+                    exitFirmwareLoading();
+                    return;
+                }
 
                 lpc_download.Close();
                 mSsp.Close();
@@ -302,18 +318,26 @@ namespace VelveNix.belnoza311
                 mSsp.Close();
             }
 
-            // The handshake is turned off permanently in the shared SerialSettings, which also
-            // affects later loads that reuse these settings.
-            SerialSettings.Handshake = Handshake.None;
-            mSsp.Open(SerialSettings);
+            // The bootloader is spoken to without handshake, in a copy of SerialSettings, so later
+            // loads that reuse these settings keep theirs.
+            SerialSettings bootloaderSettings = new SerialSettings(SerialSettings);
+            bootloaderSettings.Handshake = Handshake.None;
+            mSsp.Open(bootloaderSettings);
             mSsp.TextMode(true);
 
             //Wait for "OK"
             mSsp.Write("?\r");
-            // This polls "?" once a second until the bootloader answers "OK". There is no retry
-            // limit, so a module that never answers blocks this thread.
+            // This polls "?" once a second until the bootloader answers "OK", for up to 10 s.
+            int polls = 10;
             while (!mSsp.WaitForString("OK", new TimeSpan(0, 0, 1), false))
             {
+                if (--polls == 0)
+                {
+                    OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
+                        "Failed. Restart module and try again."));
+                    exitFirmwareLoading();
+                    return;
+                }
                 mSsp.Write("?\r");
             }
 
@@ -373,7 +397,7 @@ namespace VelveNix.belnoza311
             {
                 mSsp.TextMode(true);
                 mSsp.Write("x 80000000\r");
-                if (!mSsp.WaitForString("C", new TimeSpan(0, 0, 10), false))
+                if (!mSsp.WaitForString("(?-i)C", new TimeSpan(0, 0, 10), true))
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                         "Failed. Restart module and try again."));
@@ -381,7 +405,13 @@ namespace VelveNix.belnoza311
                     return;
                 }
                 mSsp.TextMode(false);
-                mSsp.XModemSend((Stream)bgw);
+                if (!mSsp.XModemSend((Stream)bgw))
+                {
+                    OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
+                        "Failed. Restart module and try again."));
+                    exitFirmwareLoading();
+                    return;
+                }
                 // Gives the bootloader time to finish writing before the next text command.
                 Thread.Sleep(1000);
             }
@@ -389,7 +419,7 @@ namespace VelveNix.belnoza311
             {
                 mSsp.TextMode(true);
                 mSsp.Write("x 0\r");
-                if (!mSsp.WaitForString("C", new TimeSpan(0, 0, 10), false))
+                if (!mSsp.WaitForString("(?-i)C", new TimeSpan(0, 0, 10), true))
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                         "Failed. Restart module and try again."));
@@ -397,7 +427,13 @@ namespace VelveNix.belnoza311
                     return;
                 }
                 mSsp.TextMode(false);
-                mSsp.XModemSend((Stream)application);
+                if (!mSsp.XModemSend((Stream)application))
+                {
+                    OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
+                        "Failed. Restart module and try again."));
+                    exitFirmwareLoading();
+                    return;
+                }
                 Thread.Sleep(1000);
             }
 
@@ -406,7 +442,7 @@ namespace VelveNix.belnoza311
             // Dump external SPI FLASH to dumpFile
             // Used for bringup of module only
             // RTS must be disabled for this functionality to work with current fw
-            if (DumpSPIFlash)
+            if (DumpSPIFlash && dumpFile != null)
             {
                 // Reopening applies the handshake change; the handshake is set back to RTS after
                 // the dump.
@@ -494,7 +530,7 @@ namespace VelveNix.belnoza311
         {
             //Wait for "C"
             mSsp.Write("at*amdbl=1\r");
-            return mSsp.WaitForString("C", new TimeSpan(0, 0, 5), false);
+            return mSsp.WaitForString("(?-i)C", new TimeSpan(0, 0, 5), true);
         }
     }
 }

@@ -144,15 +144,14 @@ namespace VelveNix.sytaren
                 this.mSsp.DtrEnable = false;
 
                 int numChars;
-                // Production mode also writes bootloader and factory settings, so progress counts
-                // every file. The other modes leave those two sizes out.
+                // Progress counts the files that are sent: production mode also writes bootloader
+                // and factory settings, the other modes only the application.
                 if (this.LoadMode == LoadingMode.PRODUCTION)
-                    numChars = mCbzFile.TotalFileSize;
+                    numChars = mCbzFile.BootloaderFileSize +
+                        mCbzFile.FacatorySettingsFileSize + mCbzFile.ApplicationFileSize;
                 else
                 {
-                    numChars = mCbzFile.ApplicationFileSize +
-                        mCbzFile.TadmFileSize + mCbzFile.TaimFileSize +
-                        mCbzFile.InstructionSetFileSize;
+                    numChars = mCbzFile.ApplicationFileSize;
                 }
 
                 // Create bootloader class
@@ -160,9 +159,9 @@ namespace VelveNix.sytaren
 
                 if (LoadMode == LoadingMode.PRODUCTION)
                 {
-                    // The port name is carried over because the production settings hold a default
-                    // port name.
-                    SerialSettings ss = FirmwareLoaderSytaren.SerialSettingsProductionMode;
+                    // The port name is carried over, into a copy, because the production settings
+                    // hold a default port name.
+                    SerialSettings ss = new SerialSettings(FirmwareLoaderSytaren.SerialSettingsProductionMode);
                     ss.Comport = this.mSsp.PortName;
 
                     // Close port - open in production mode
@@ -185,7 +184,13 @@ namespace VelveNix.sytaren
                     this.mCommand.Unprotect(mSsp);
 
                     // Re-Sync
-                    this.stm32BootInit();
+                    if (!this.stm32BootInit())
+                    {
+                        OnFirmwareDownloadStatus(StatusMode.FAILED,
+                            mSyncFailed);
+                        this.exitFirmwareLoading();
+                        return;
+                    }
 
                     // Progress starts here in production mode so the bootloader and factory
                     // settings bytes count. Rescue and normal modes start it just before the
@@ -215,8 +220,6 @@ namespace VelveNix.sytaren
 
                         OnFirmwareDownloadStatus(StatusMode.INFO,
                             "Sending bootloader...");
-                        // The stream is read from its current position, so it must still be at its
-                        // start.
                         this.writeBufferedStreamProductionMode(
                             mCbzFile.Bootloader, BootloaderAddress);
                     }
@@ -255,7 +258,13 @@ namespace VelveNix.sytaren
 
                     this.mCommand.Protect(this.mSsp, this.mWriteProtectedBanks);
                     // Sync again before the next command, in the same order as after Unprotect.
-                    this.stm32BootInit();
+                    if (!this.stm32BootInit())
+                    {
+                        OnFirmwareDownloadStatus(StatusMode.FAILED,
+                            mSyncFailed);
+                        this.exitFirmwareLoading();
+                        return;
+                    }
 
                     // Read the force boot address from the module
                     byte[] buf = new Byte[4];
@@ -303,12 +312,12 @@ namespace VelveNix.sytaren
 
                 // Close port - open in bootloader mode
                 this.mSsp.Close();
-                // The port name is read before SerialSettings is replaced, since the bootloader
-                // settings carry "COM1".
+                // The bootloader settings carry "COM1", so a copy of them takes this load's port
+                // name; the loader's own SerialSettings stay for the next load.
                 string comport = this.SerialSettings.Comport;
-                this.SerialSettings = Bootloader.SerialSettingsBootloader;
-                this.SerialSettings.Comport = comport;
-                this.mSsp.Open(this.SerialSettings);
+                SerialSettings bootloaderSettings = new SerialSettings(Bootloader.SerialSettingsBootloader);
+                bootloaderSettings.Comport = comport;
+                this.mSsp.Open(bootloaderSettings);
                 this.mSsp.DefaultWaitTime = new TimeSpan(0, 0, 10);
 
                 // Enter bootloader
@@ -388,6 +397,8 @@ namespace VelveNix.sytaren
                 {
                     OnFirmwareDownloadStatus(StatusMode.INFO,
                         "Sending application...");
+                    // A load before this one left the stream at its end.
+                    mCbzFile.Application.Seek(0, SeekOrigin.Begin);
                     if (!bootloader.WriteToMemory(
                         mCbzFile.Application, ApplicationAddress))
                     {
@@ -424,15 +435,17 @@ namespace VelveNix.sytaren
         }
 
         /// <summary>
-        /// Writes a stream in 252-byte chunks, from its current position to the end, and advances
-        /// the address by what was read. E.g. 600 bytes go as 252 at address, 252 at address+252
-        /// and 96 at address+504. Returns true in every case.
+        /// Writes a whole stream in 252-byte chunks, from its start, and advances the address by
+        /// what was read. E.g. 600 bytes go as 252 at address, 252 at address+252 and 96 at
+        /// address+504. Returns true in every case.
         /// </summary>
         private bool writeBufferedStreamProductionMode(BufferedStream buf,
                 UInt32 address)
         {
             byte[] bytes = new byte[252];
             int numOfBytes = 0;
+
+            buf.Seek(0, SeekOrigin.Begin);
 
             int bytesRead = buf.Read(bytes, 0, bytes.Length);
             while(bytesRead != 0)
@@ -776,17 +789,24 @@ namespace VelveNix.sytaren
 
                 // Create the zip (cbz) file.
                 String currentdir = Directory.GetCurrentDirectory();
-                // This changes the process-wide current directory until it is restored below.
+                // This changes the process-wide current directory until it is restored below,
+                // whether or not saving and copying succeed.
                 Directory.SetCurrentDirectory(strtempdirname);
-                zf.Save();
-                // Path.Combine returns filename unchanged when it is absolute. A relative name
-                // resolves against the original directory. File.Copy fails if the target exists,
-                // which the delete at the top prevents.
-                File.Copy(zipname, Path.Combine(currentdir, filename));
-                // Cleanup: set current dir., and remove temp. dir.
-                Directory.SetCurrentDirectory(currentdir);
-                // The recursive delete also removes the saved zip and the copied inputs.
-                Directory.Delete(strtempdirname, true);
+                try
+                {
+                    zf.Save();
+                    // Path.Combine returns filename unchanged when it is absolute. A relative name
+                    // resolves against the original directory. File.Copy fails if the target
+                    // exists, which the delete at the top prevents.
+                    File.Copy(zipname, Path.Combine(currentdir, filename));
+                }
+                finally
+                {
+                    // Cleanup: set current dir., and remove temp. dir.
+                    Directory.SetCurrentDirectory(currentdir);
+                    // The recursive delete also removes the saved zip and the copied inputs.
+                    Directory.Delete(strtempdirname, true);
+                }
 
                 return true;
             }

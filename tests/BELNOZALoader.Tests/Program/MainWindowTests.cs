@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.IO.Ports;
 using System.Linq;
 using System.Windows.Forms;
@@ -20,15 +19,6 @@ namespace BELNOZALoader.Tests {
             Assert.True(CbzFileSytaren.CreateCBZFile(cbz, null, Files.WriteFile(dir, "app.bin", 1000, 1),
                 null, null, null, null, version));
             return cbz;
-        }
-
-        public static string ManifestOnlyPackage(string dir, string name, string manifest) {
-            string path = Path.Combine(dir, name);
-            using (ZipArchive zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
-            using (StreamWriter w = new StreamWriter(zip.CreateEntry("files.txt").Open())) {
-                w.Write(manifest);
-            }
-            return path;
         }
 
         [Fact]
@@ -83,7 +73,7 @@ namespace BELNOZALoader.Tests {
             string notCbz = Path.Combine(dir, "sytaren.zip");
             File.Copy(good, notCbz);
             string notZip = Files.WriteFile(dir, "junk.cbz", 300, 4);
-            string unknown = ManifestOnlyPackage(dir, "other.cbz", "module:OTHER\r\nversion:1\r\n");
+            string unknown = Files.ManifestOnlyPackage(dir, "other.cbz", "module:OTHER\r\nversion:1\r\n");
             Gui.Run(() => {
                 using (MainWindow w = new MainWindow(good)) {
                     TextBox path = Gui.Get<TextBox>(w, "txt_fileName");

@@ -75,6 +75,12 @@ namespace BELNOZALoader.Tests {
             Assert.Equal(new byte[] { 6 }, File.ReadAllBytes(Path.Combine(dir, "radio.bgw")));
             Assert.Equal(new byte[] { 6 }, Bytes(new CbzFileBelnoza311(Path.Combine(dir, "fw.cbz")).BGWFirmware));
             Assert.Equal(Manifest.UnknownVersion, CbzFile.ReadVersion("fw.cbz"));
+
+            // The same inputs named by their full paths are used in place too.
+            Assert.True(CbzFileBelnoza311.CreateCBZFile("fw2.cbz", Path.Combine(dir, "boot.bin"),
+                Path.Combine(dir, "app.bin"), Path.Combine(dir, "radio.bgw")));
+            Assert.Equal(new byte[] { 1, 2, 3 }, Bytes(new CbzFileBelnoza311("fw2.cbz").Bootloader));
+            Assert.Equal(new byte[] { 4, 5 }, File.ReadAllBytes(Path.Combine(dir, "app.bin")));
         }
 
         [Fact]
@@ -87,7 +93,7 @@ namespace BELNOZALoader.Tests {
 
             Assert.False(CbzFile.VerifyCbzFile(Path.Combine(dir, "missing.cbz")));
             Assert.False(CbzFile.VerifyCbzFile(Files.WriteFile(dir, "junk.cbz", 100, 2)));
-            string noModule = MainWindowTests.ManifestOnlyPackage(dir, "plain.zip", "version:7\r\n");
+            string noModule = Files.ManifestOnlyPackage(dir, "plain.zip", "version:7\r\n");
             Assert.False(CbzFile.VerifyCbzFile(noModule));
 
             File.Move(noModule, Path.Combine(dir, "plain.cbz"));
@@ -95,10 +101,16 @@ namespace BELNOZALoader.Tests {
             Assert.Equal(ModuleType.BELNOZA311G, CbzFile.ReadModuleType(Path.Combine(dir, "plain.cbz")));
             Assert.Equal("BELNOZA311g", CbzFile.ReadModuleString(Path.Combine(dir, "plain.cbz")));
 
-            string other = MainWindowTests.ManifestOnlyPackage(dir, "other.cbz", "module:SYTAREN2\r\nversion:7\r\n");
+            string other = Files.ManifestOnlyPackage(dir, "other.cbz", "module:SYTAREN2\r\nversion:7\r\n");
             Assert.Equal(ModuleType.UNKNOWN, CbzFile.ReadModuleType(other));
             Assert.Equal(Manifest.UnknownModuleName, CbzFile.ReadModuleString(other));
             Assert.Equal("7", CbzFile.ReadVersion(other));
+
+            // A tag set on a manifest whose last line has no line break goes on a line of its own.
+            Manifest edited = new ManifestGeneric("version:7");
+            edited[Manifest.TagModule] = Manifest.OWS451Name;
+            Assert.Equal("7", edited.Version);
+            Assert.Equal(ModuleType.SYTAREN, edited.ModuleType);
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using SerialLib;
 using VelveNix;
 using VelveNix.belnoza311;
 using VelveNix.sytaren;
@@ -27,6 +29,7 @@ namespace BELNOZALoader.Tests {
             Assert.True(run.Synchronizing);
             Assert.True(run.Stopped);
             Assert.True(run.Progress >= app.Length + bgw.Length);
+            Assert.Equal(Handshake.RequestToSend, run.Loader.SerialSettings.Handshake);
         }
 
         [Fact]
@@ -35,6 +38,11 @@ namespace BELNOZALoader.Tests {
             byte[] boot, app, bgw;
             string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
             using (StandIn module = new StandIn("belnoza", "at")) {
+                // A rescue load that finds no module in rescue mode lets go of the port.
+                LoadRun rescue = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, LoadingMode.RESCUE, false, true);
+                rescue.Go(() => rescue.Loader.LoadFirmware(null));
+                Assert.Equal(new[] { "Failed. Please put the module in rescue mode!" }, rescue.Failures);
+
                 LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, LoadingMode.NORMAL, true, true);
                 run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
@@ -80,13 +88,17 @@ namespace BELNOZALoader.Tests {
             using (StandIn module = new StandIn("sytaren", state)) {
                 LoadRun run = new LoadRun(new FirmwareLoaderSytaren(), cbz, module.PortName, mode, true, true);
                 run.Go(() => run.Loader.LoadFirmware(null));
+                Assert.Equal(Handshake.RequestToSend, run.Loader.SerialSettings.Handshake);
+                // The same loader loads the whole package again, now from the running firmware.
+                run.Loader.LoadMode = LoadingMode.NORMAL;
+                run.Go(() => run.Loader.LoadFirmware(null));
                 module.Finish();
 
                 Assert.Empty(run.Failures);
                 Assert.Equal(app, module.Load("8008000").Take(app.Length));
-                Assert.Equal(new long[] { 0x08008000 }, module.Numbers("booted"));
-                Assert.Equal(new long[] { 460800 }, module.Numbers("bauds"));
-                Assert.Equal(2, module.Report.GetProperty("erased").GetArrayLength());
+                Assert.Equal(new long[] { 0x08008000, 0x08008000 }, module.Numbers("booted"));
+                Assert.Equal(new long[] { 460800, 460800 }, module.Numbers("bauds"));
+                Assert.Equal(4, module.Report.GetProperty("erased").GetArrayLength());
                 Assert.Equal("Finished.", run.Statuses.Last());
                 Assert.Equal(app.Length, run.Total);
                 Assert.True(run.Progress >= app.Length);
@@ -138,12 +150,18 @@ namespace BELNOZALoader.Tests {
                 LoadRun run = new LoadRun(fwl, null, module.PortName, LoadingMode.NORMAL, false, false);
                 MemoryStream dump = new MemoryStream();
                 run.Go(() => fwl.LoadFirmware(new MemoryStream(boot), dump));
-                module.Finish();
 
                 Assert.Empty(run.Failures);
                 Assert.Contains("Dumping memory!", run.Statuses);
                 Assert.Equal(flash, dump.ToArray());
                 Assert.Equal(boot.Length + 0x80000, run.Total);
+
+                // With no dump stream to write to, a load skips the dump and starts the application.
+                byte[] app, bgw;
+                fwl.CbzFileName = BelnozaPackage(dir, out boot, out app, out bgw);
+                run.Go(() => run.Loader.LoadFirmware(null));
+                module.Finish();
+                AssertBelnozaImagesLoaded(module, app, bgw, run);
             }
         }
 
@@ -192,6 +210,31 @@ namespace BELNOZALoader.Tests {
             run.Go(() => run.Loader.LoadFirmware(null));
             Assert.Equal(new[] { "No cbz file set." }, run.Failures);
             Assert.True(run.Stopped);
+
+            // A BELNOZA311g package that lacks its images fails the load, by either entry point.
+            string cbz = Files.ManifestOnlyPackage(Files.TempDir(), "plain.cbz", "version:1\r\n");
+            LoadRun belnoza = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, "/dev/no-such-port", LoadingMode.NORMAL, false, true);
+            belnoza.Go(() => belnoza.Loader.LoadFirmware(null));
+            belnoza.Go(() => ((FirmwareLoaderBelnoza311)belnoza.Loader).LoadFirmware());
+            Assert.Equal(2, belnoza.Failures.Count(f => f.StartsWith("Failed. No entry")));
+            Assert.True(belnoza.Stopped);
+        }
+
+        [Theory]
+        [InlineData("at", LoadingMode.NORMAL, "bootloader", "Failed. Restart module and try again.")]
+        [InlineData("at", LoadingMode.NORMAL, "0", "Failed. Restart module and try again.")]
+        [InlineData("lpc", LoadingMode.RESCUE, "K", "Failed. Could not get data from module (bootcode)")]
+        [InlineData("lpc", LoadingMode.RESCUE, "40000500", "Failed. Could not send bootloader to module!")]
+        public void AGarbledTransferOrAnUnansweredRequestFailsTheBelnozaLoad(string state, LoadingMode mode, string refused, string failure) {
+            string dir = Files.TempDir();
+            byte[] boot, app, bgw;
+            string cbz = BelnozaPackage(dir, out boot, out app, out bgw);
+            using (StandIn module = new StandIn("belnoza", state, "--refuse", refused)) {
+                LoadRun run = new LoadRun(new FirmwareLoaderBelnoza311(), cbz, module.PortName, mode, false, false);
+                run.Go(() => run.Loader.LoadFirmware(null));
+                Assert.Equal(new[] { failure }, run.Failures);
+                Assert.True(run.Stopped);
+            }
         }
     }
 }
