@@ -144,6 +144,7 @@ public class SmartSerialPort : SerialPort {
 	}
 
 	public void Open(SerialSettings s) {
+		this.PortName = s.Comport;
 		this.BaudRate = s.Baudrate;
 		this.DataBits = s.Databits;
 		this.Parity = s.Parity;
@@ -269,7 +270,8 @@ public class SmartSerialPort : SerialPort {
 
 	/// <summary>
 	/// Succeeds only when the running count equals numOfBytes exactly; if a read pushes it past
-	/// that, the count is never equal and the wait times out. The counter is reset either way.
+	/// that, the count is never equal and the wait times out. The counter is reset either way,
+	/// under the lock, and at a match only the bytes matched are taken.
 	/// </summary>
 	public bool WaitForBytes(int numOfBytes, TimeSpan timeout) {
 		DateTime start = DateTime.Now;
@@ -288,7 +290,11 @@ public class SmartSerialPort : SerialPort {
 				}
 			}
 		}
-		readBytes = 0;
+		if (!found) {
+			lock (lockobj) {
+				readBytes = 0;
+			}
+		}
 		return found;
 	}
 
@@ -368,8 +374,9 @@ public class SmartSerialPort : SerialPort {
 				byte ret;
 				ret = (byte)ReadByte();
 				// Extra 'C' bytes the receiver sends while asking for CRC mode are skipped before
-				// the reply is read.
-				while (ret == (byte)'C') {
+				// the reply is read; a NAK asks for the same block again.
+				while (ret == (byte)'C' || ret == XMODEM_NAK) {
+					if (ret == XMODEM_NAK) Write(buf, 0, buf.Length);
 					ret = (byte)ReadByte();
 				}
 				if (ret == XMODEM_ACK) {

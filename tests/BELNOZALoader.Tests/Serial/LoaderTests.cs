@@ -236,5 +236,22 @@ namespace BELNOZALoader.Tests {
                 Assert.True(run.Stopped);
             }
         }
+
+        [Fact]
+        public void TheBootloaderTakesAnImageRightAfterABaudRateChangeOnThePortItsSettingsName() {
+            byte[] app = new byte[300];
+            new Random(12).NextBytes(app);
+            using (StandIn module = new StandIn("sytaren", "bootloader"))
+            using (SmartSerialPort port = new SmartSerialPort()) {
+                port.ReadTimeout = 3000;
+                port.Open(new SerialSettings(module.PortName));
+                Bootloader bootloader = new Bootloader(port);
+                Assert.True(bootloader.SetBaudrate(115200));
+                Assert.True(bootloader.WriteToMemory(new MemoryStream(app), 0x08008000));
+                port.Close();
+                module.Finish();
+                Assert.Equal(app, module.Load("8008000").Take(app.Length));
+            }
+        }
     }
 }
