@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Resources;
-using System.Resources.Tools;
 using System.Threading;
 using ionic.utils.zip;
 
