@@ -377,8 +377,8 @@ namespace BELNOZALoader {
             this.Name = "MainWindow";
             this.Text = "WLAN SPA Loader";
             this.Load += new System.EventHandler(this.MainWindow_Load);
-            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.Form1_DragDrop);
-            this.DragEnter += new System.Windows.Forms.DragEventHandler(this.Form1_DragEnter);
+            this.DragDrop += new System.Windows.Forms.DragEventHandler(this.MainWindow_DragDrop);
+            this.DragEnter += new System.Windows.Forms.DragEventHandler(this.MainWindow_DragEnter);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.MainWindow_KeyDown);
             this.gb_FileSelect.ResumeLayout(false);
             this.gb_FileSelect.PerformLayout();

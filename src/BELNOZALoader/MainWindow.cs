@@ -18,7 +18,7 @@ namespace BELNOZALoader {
         /// each load.
         /// </summary>
         public SerialSettings ss;
-        private AdvancedSerialSettings ass;
+        private AdvancedSerialSettings advancedSettings;
 
         private const string invalidPath = "Invalid path or .cbz file!";
         private const string unknownModule = "Unknown module in manifest!";
@@ -321,8 +321,8 @@ namespace BELNOZALoader {
         private void showAdvancedSerialPortSettings() {
             // After the dialog closes, the basic combo boxes are reselected from ss. Selecting an
             // item raises SelectedIndexChanged, which writes the same value back into ss.
-            ass = new AdvancedSerialSettings(ss);
-            ass.ShowDialog(this);
+            advancedSettings = new AdvancedSerialSettings(ss);
+            advancedSettings.ShowDialog(this);
             foreach (String com in cb_comPortBasic.Items) {
                 if (com.Equals(ss.Comport)) {
                     cb_comPortBasic.SelectedItem = com;
@@ -345,7 +345,7 @@ namespace BELNOZALoader {
             ss.Baudrate = ((SerialLib.Tuple<int, String>)cb_baudRateBasic.SelectedItem).First;
         }
 
-        private void Form1_DragEnter(object sender, DragEventArgs e) {
+        private void MainWindow_DragEnter(object sender, DragEventArgs e) {
             bool fileOK = false;
 
             // The file is checked during DragEnter so the copy cursor appears only for a valid
@@ -359,7 +359,7 @@ namespace BELNOZALoader {
             }
         }
 
-        private void Form1_DragDrop(object sender, DragEventArgs e) {
+        private void MainWindow_DragDrop(object sender, DragEventArgs e) {
             txt_fileName.Text = GetFilenameFromDragEvent(e);
         }
 

@@ -103,11 +103,11 @@ namespace VelveNix.belnoza311
         {
                 if (File.Exists(this.CbzFileName))
                 {
-                    CbzFileBelnoza311 mFile = new CbzFileBelnoza311(this.CbzFileName);
+                    CbzFileBelnoza311 cbzFile = new CbzFileBelnoza311(this.CbzFileName);
 
-                    this.mVersion = mFile.Manifest.Version;
+                    this.mVersion = cbzFile.Manifest.Version;
 
-                    this.LoadFirmware(mFile.Bootloader, mFile.ApplicationBin, mFile.BGWFirmware);
+                    this.LoadFirmware(cbzFile.Bootloader, cbzFile.ApplicationBin, cbzFile.BGWFirmware);
                 }                
         }
 

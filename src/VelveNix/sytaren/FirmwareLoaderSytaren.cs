@@ -147,7 +147,7 @@ namespace VelveNix.sytaren
                 // and factory settings, the other modes only the application.
                 if (this.LoadMode == LoadingMode.PRODUCTION)
                     numChars = mCbzFile.BootloaderFileSize +
-                        mCbzFile.FacatorySettingsFileSize + mCbzFile.ApplicationFileSize;
+                        mCbzFile.FactorySettingsFileSize + mCbzFile.ApplicationFileSize;
                 else
                 {
                     numChars = mCbzFile.ApplicationFileSize;
@@ -226,7 +226,7 @@ namespace VelveNix.sytaren
                     if (mCbzFile.FactorySettings != null)
                     {
                         // 0x4000 is the gap between FactorySettingsAddress and ApplicationAddress.
-                        if (mCbzFile.FacatorySettingsFileSize > 0x4000)
+                        if (mCbzFile.FactorySettingsFileSize > 0x4000)
                         {
                             OnFirmwareDownloadStatus(StatusMode.FAILED,
                                 "Factory settings too large. Won't load.");
@@ -568,7 +568,7 @@ namespace VelveNix.sytaren
                 totalFileSize += this.TadmFileSize;
                 totalFileSize += this.TaimFileSize;
                 totalFileSize += this.InstructionSetFileSize;
-                totalFileSize += this.FacatorySettingsFileSize;
+                totalFileSize += this.FactorySettingsFileSize;
                 return totalFileSize;
             }
         }
@@ -616,7 +616,7 @@ namespace VelveNix.sytaren
                     0 : InstructionSet.Length);
             }
         }
-        public int FacatorySettingsFileSize
+        public int FactorySettingsFileSize
         {
             get
             {

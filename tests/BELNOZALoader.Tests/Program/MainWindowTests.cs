@@ -57,9 +57,9 @@ namespace BELNOZALoader.Tests {
                     // A dropped file is checked on entry and taken on drop.
                     DragEventArgs drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { belnoza }),
                         0, 0, 0, DragDropEffects.Copy, DragDropEffects.None);
-                    Gui.Call(w, "Form1_DragEnter", w, drop);
+                    Gui.Call(w, "MainWindow_DragEnter", w, drop);
                     Assert.Equal(DragDropEffects.Copy, drop.Effect);
-                    Gui.Call(w, "Form1_DragDrop", w, drop);
+                    Gui.Call(w, "MainWindow_DragDrop", w, drop);
                     Assert.Equal("BELNOZA311g, Version: 3.4", info.Text);
                     Assert.True(Gui.Get<Button>(w, "bt_load").Enabled);
                 }
