@@ -168,9 +168,7 @@ namespace BELNOZALoader {
             }
 
             Manifest tmpManifest = CbzFile.GetManifest(txt_fileName.Text);
-            String tmpString = "" + tmpManifest.ModuleString + ", " + version + " " + tmpManifest.Version;
-
-            lbl_fileInfo.Text = tmpString;
+            lbl_fileInfo.Text = tmpManifest.ModuleString + ", " + version + " " + tmpManifest.Version;
             lbl_fileInfo.ForeColor = Color.Black;
 
             // The module type is updated only when the file checks out. It decides which loader
@@ -346,11 +344,9 @@ namespace BELNOZALoader {
         }
 
         private void MainWindow_DragEnter(object sender, DragEventArgs e) {
-            bool fileOK = false;
-
             // The file is checked during DragEnter so the copy cursor appears only for a valid
             // package. A drop that is not a file list yields an empty name, which fails the check.
-            fileOK = CbzFile.VerifyCbzFile(GetFilenameFromDragEvent(e));
+            bool fileOK = CbzFile.VerifyCbzFile(GetFilenameFromDragEvent(e));
 
             if (e.Data.GetDataPresent(DataFormats.FileDrop) && fileOK) {
                 e.Effect = DragDropEffects.Copy;

@@ -172,8 +172,7 @@ public class SmartSerialPort : SerialPort {
 		int[] bauds = {460800,230400, 115200, 57600};
 		int oldrate = 0;
 		Mode oldmode = this.Mode;
-		int retrate = 0;
-		retrate = 57600; //Default to 57600 baud
+		int retrate = 57600; //Default to 57600 baud
 		if (this.IsOpen) {
 			oldrate = this.BaudRate;
 		}
@@ -353,7 +352,7 @@ public class SmartSerialPort : SerialPort {
 		int bytesRead;
 		do {
 			for (int i = 0; i < 133; i++) {
-				buf[i] = (byte)0x00;
+				buf[i] = 0;
 			}
 			bytesRead = bs.Read(buf, 3, 128);
 			blockNumber++;
@@ -375,7 +374,7 @@ public class SmartSerialPort : SerialPort {
 				ret = (byte)ReadByte();
 				// Extra 'C' bytes the receiver sends while asking for CRC mode are skipped before
 				// the reply is read; a NAK asks for the same block again.
-				while (ret == (byte)'C' || ret == XMODEM_NAK) {
+				while (ret == 'C' || ret == XMODEM_NAK) {
 					if (ret == XMODEM_NAK) Write(buf, 0, buf.Length);
 					ret = (byte)ReadByte();
 				}

@@ -48,8 +48,7 @@ namespace VelveNix
         {
             bool found = false;
 
-            DateTime now = DateTime.Now;
-            DateTime waitTime = now.AddSeconds(10);
+            DateTime waitTime = DateTime.Now.AddSeconds(10);
 
             Ssp.Mode = Mode.TEXT_MODE;
 
@@ -76,7 +75,7 @@ namespace VelveNix
         {
             Ssp.Mode = Mode.TEXT_MODE;
             Ssp.WriteLine(
-                String.Format(helpCommand)
+                helpCommand
                 );
             return true;            
         }

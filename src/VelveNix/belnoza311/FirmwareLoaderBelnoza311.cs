@@ -41,14 +41,12 @@ namespace VelveNix.belnoza311
 
         private void XModemDownloadHandler(object sender, XModemSendEventArgs args)
         {
-            FirmwareDownloadingEventArgs domsg = new FirmwareDownloadingEventArgs(args.sentBytes);
-            OnFirmwareDownloading(domsg);
+            OnFirmwareDownloading(new FirmwareDownloadingEventArgs(args.sentBytes));
         }
 
         private void LpcSendingHandler(object sender, LpcSendingEventArgs args)
         {
-            FirmwareDownloadingEventArgs domsg = new FirmwareDownloadingEventArgs(args.sentBytes);
-            OnFirmwareDownloading(domsg);
+            OnFirmwareDownloading(new FirmwareDownloadingEventArgs(args.sentBytes));
         }
 
         private void LpcSynchronizingEventHandler(object sender, EventArgs args)
@@ -257,7 +255,6 @@ namespace VelveNix.belnoza311
                     return;
                 }
 
-                _boardVersion = null;
                 _boardVersion = lpc_download.ReadPartID();
                 if (_boardVersion == null)
                 {
@@ -274,7 +271,7 @@ namespace VelveNix.belnoza311
 
                 // The bootloader goes to RAM only; the images after it are written by the
                 // bootloader once it runs.
-                if (!lpc_download.SendToRam((Stream)bootloader))
+                if (!lpc_download.SendToRam(bootloader))
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                             "Failed. Could not send bootloader to module!"));
@@ -314,7 +311,7 @@ namespace VelveNix.belnoza311
 
                 OnFirmwareDownloadStart(new FirmwareDownloadStartEventArgs(totalSize));
 
-                mSsp.XModemSend((Stream)bootloader);
+                mSsp.XModemSend(bootloader);
                 mSsp.Close();
             }
 
@@ -405,7 +402,7 @@ namespace VelveNix.belnoza311
                     return;
                 }
                 mSsp.TextMode(false);
-                if (!mSsp.XModemSend((Stream)bgw))
+                if (!mSsp.XModemSend(bgw))
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                         "Failed. Restart module and try again."));
@@ -427,7 +424,7 @@ namespace VelveNix.belnoza311
                     return;
                 }
                 mSsp.TextMode(false);
-                if (!mSsp.XModemSend((Stream)application))
+                if (!mSsp.XModemSend(application))
                 {
                     OnFirmwareDownloadStatus(new FirmwareDownloadStatusEventArgs(StatusMode.FAILED,
                         "Failed. Restart module and try again."));
@@ -453,7 +450,7 @@ namespace VelveNix.belnoza311
                 // characters covers 512 KB of data.
                 StringBuilder sb = new StringBuilder(2*1024*1024);
                 uint startAddress = 0x80000000;
-                uint nbrOfBytes = 512 * 1024; // 512kbytes = 4Mbit
+                uint nbrOfBytes = SPIdumpNbrOfBytes; // 512kbytes = 4Mbit
                 int packetnbr = 0;
                 byte[] buffer = new byte[SPIdumpNbrOfBytes];
 

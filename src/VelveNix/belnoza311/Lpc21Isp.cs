@@ -188,7 +188,7 @@ namespace VelveNix.belnoza311
       //sending prologue start
       ssp.Write("W " + address + " " + length + "\r\n");
       ssp.WaitForString("W " + address + " " + length + "\r\n");
-      bool rtn = ssp.WaitForString(0 + "\r\n");
+      bool rtn = ssp.WaitForString(CMD_SUCCESS + "\r\n");
       ssp.TextMode(false);
 
       if (rtn == false) return false;
@@ -198,7 +198,7 @@ namespace VelveNix.belnoza311
       ssp.TextMode(true);
       ssp.Write("W " + 0x40000000 + " " + 288 + "\r\n");
       ssp.WaitForString("W " + 0x40000000 + " " + 288 + "\r\n");
-      rtn = ssp.WaitForString(0 + "\r\n");
+      rtn = ssp.WaitForString(CMD_SUCCESS + "\r\n");
       ssp.TextMode(false);
 
       if (rtn == false) return false;

@@ -18,11 +18,11 @@ namespace VelveNix.sytaren
     public class FirmwareLoaderSytaren : FirmwareLoader
     {
         // StartAddress is where FW to modules on startup starts reading
-        private UInt32 startAddress = (UInt32)0x08000000;
+        private UInt32 startAddress = 0x08000000;
 
         // ForceBootAddress+Magic is used to force boot-in-bootloader make it sound
         // updated firmware is present
-        private UInt32 forceBootAddress = (UInt32)0x08000fec;
+        private UInt32 forceBootAddress = 0x08000fec;
         /// <summary>
         /// This magic is written at the address stored in flash at forceBootAddress, not at
         /// forceBootAddress itself.
@@ -128,7 +128,7 @@ namespace VelveNix.sytaren
                 {
                     mSsp.Open();
                 }
-                catch(Exception e)
+                catch(Exception)
                 {
                     OnFirmwareDownloadStatus(StatusMode.FAILED,
                         "Could not open comport " + mSsp.PortName);
@@ -273,9 +273,9 @@ namespace VelveNix.sytaren
                     this.mCommand.ReadMemory(this.mSsp, this.forceBootAddress,
                         4, out buf);
                     UInt32 forceBootAdr = (UInt32) buf[0] |
-                        (UInt32)((UInt32) buf[1]) << 8 |
-                        (UInt32)((UInt32) buf[2]) << 16 |
-                        (UInt32)((UInt32) buf[3]) << 24;
+                        (UInt32) buf[1] << 8 |
+                        (UInt32) buf[2] << 16 |
+                        (UInt32) buf[3] << 24;
 
                     // Write forceboot magic
                     this.mCommand.WriteMemory(this.mSsp, forceBootAdr,
@@ -419,7 +419,7 @@ namespace VelveNix.sytaren
                 OnFirmwareDownloadStatus(StatusMode.INFO, "Finished.");
                 OnFirmwareDownloadStop();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any exception anywhere in the sequence ends here with a failure status.
                 OnFirmwareDownloadStatus(StatusMode.FAILED,

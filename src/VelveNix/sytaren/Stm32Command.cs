@@ -45,9 +45,7 @@ namespace VelveNix.sytaren
 
         public bool Get(SerialPort port, out byte bootloaderVersion)
         {
-            bool ok = false;
-
-            ok = WriteCommand(port, 0x00);
+            bool ok = WriteCommand(port, 0x00);
             if (!ok)
             {
                 throw new Exception("Get command: initial NACK");
@@ -67,7 +65,7 @@ namespace VelveNix.sytaren
                 throw new Exception("Get command: Unexpected length on version info field.");
             }
 
-            byte[] rbuf = new byte[byteBuf[0] + 1];
+            byte[] rbuf;
             noOfBytes = readNBytes(port, byteBuf[0] + 1, out rbuf);
             if (noOfBytes != (byteBuf[0] + 1))
             {
@@ -87,7 +85,7 @@ namespace VelveNix.sytaren
 
             device = null;
 
-            bool ok = WriteCommand(port, (byte)0x02);
+            bool ok = WriteCommand(port, 0x02);
             if (!ok)
             {
                 throw new Exception("GetId command: initial NACK");
@@ -100,8 +98,7 @@ namespace VelveNix.sytaren
                 throw new Exception("GetId command: Failed to read length parameter");
             }
 
-            // The length byte is N-1, so N+1 bytes follow; readNBytes replaces this array.
-            device = new byte[byteBuf[0] + 1];
+            // The length byte is N-1, so N+1 bytes follow.
             noOfBytes = readNBytes(port, byteBuf[0] + 1, out device);
             if (noOfBytes != (byteBuf[0] + 1))
             {
@@ -115,7 +112,7 @@ namespace VelveNix.sytaren
 
         public bool Unprotect(SerialPort port)
         {
-            bool ok = WriteCommand(port, (byte)0x73);
+            bool ok = WriteCommand(port, 0x73);
             if (!ok)
             {
                 throw new Exception("Uprotect command: initial NACK");
@@ -139,7 +136,7 @@ namespace VelveNix.sytaren
                 throw new Exception("Uprotect command: Too big data chunk");
             }
 
-            bool ok = WriteCommand(port, (byte)0x43);
+            bool ok = WriteCommand(port, 0x43);
 
             if (!ok)
             {
@@ -165,7 +162,7 @@ namespace VelveNix.sytaren
         {
             byte[] buf = new byte[1];
 
-            bool ok = WriteCommand(port, (byte)0x43);
+            bool ok = WriteCommand(port, 0x43);
             if (!ok)
             {
                 throw new Exception("Erase command: Erase initial NACK");
@@ -192,7 +189,7 @@ namespace VelveNix.sytaren
                 throw new Exception("Protect command: Too big data chunk");
             }
 
-            bool ok = WriteCommand(port, (byte)0x63);
+            bool ok = WriteCommand(port, 0x63);
             if (!ok)
             {
                 throw new Exception("Protect command: initial NACK");
@@ -217,7 +214,7 @@ namespace VelveNix.sytaren
         {
             byte[] buf = new byte[4];
 
-            bool ok = WriteCommand(port, (byte)0x21);
+            bool ok = WriteCommand(port, 0x21);
             if (!ok)
             {
                 throw new Exception("Go command: initial NACK");
@@ -298,7 +295,7 @@ namespace VelveNix.sytaren
             byte[] ibuf = new byte[4];
             data = null;
 
-            bool ok = WriteCommand(port, (byte)0x11);
+            bool ok = WriteCommand(port, 0x11);
             if (!ok)
             {
                 throw new Exception("ReadMemory command: initial NACK");
@@ -324,17 +321,13 @@ namespace VelveNix.sytaren
                 throw new Exception("ReadMemory command: Data NACK");
             }
 
-            data = new byte[length];
-
             int noOfBytes = readNBytes(port, length, out data);
             if (noOfBytes != length)
             {
                 throw new Exception("ReadMemory command: Wrong number of bytes recieved");
             }
 
-            ok = true;
-
-            return ok;
+            return true;
         }
 
         private bool WriteCommand(SerialPort port, byte buf)
