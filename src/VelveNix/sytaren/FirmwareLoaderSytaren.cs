@@ -479,11 +479,10 @@ namespace VelveNix.sytaren
         private bool stm32BootInit()
         {
             // Wait until stm32 has replied or timeout
-            DateTime now = DateTime.Now;
             // Three phases (start byte, Get, GetId), each retried every 10 ms for up to 10 s. A
             // silent chip fails after about 10 s, and a full sync can take up to 30 s. The first
             // failing phase returns false.
-            DateTime stopTime = now.AddSeconds(10);
+            DateTime stopTime = DateTime.Now.AddSeconds(10);
             bool success = false;
             while(DateTime.Now < stopTime && !success)
             {
@@ -496,8 +495,7 @@ namespace VelveNix.sytaren
 
             // Get command
             success = false;
-            now = DateTime.Now;
-            stopTime = now.AddSeconds(10);
+            stopTime = DateTime.Now.AddSeconds(10);
             while(DateTime.Now < stopTime && !success)
             {
                 Byte numBytes;
