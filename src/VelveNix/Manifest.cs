@@ -106,12 +106,12 @@ namespace VelveNix
         {
             get
             {
-                string ModuleString = this.ModuleString;
+                string moduleString = this.ModuleString;
                 // This must follow the same defaulting as ModuleString, so that both report the
                 // same module.
-                if (ModuleString.Equals(BELNOZA311Name) || ModuleString.Equals(""))
+                if (moduleString.Equals(BELNOZA311Name) || moduleString.Equals(""))
                     return ModuleType.BELNOZA311G;
-                if (ModuleString.Equals(OWS451Name) )
+                if (moduleString.Equals(OWS451Name) )
                     return ModuleType.SYTAREN;
 
                 return ModuleType.UNKNOWN;
@@ -124,10 +124,10 @@ namespace VelveNix
             {
                 // A missing or empty module entry counts as BELNOZA311g. Any other text maps to
                 // UnknownModuleName.
-                String Module = this[TagModule];
-                if (Module.Equals(BELNOZA311Name) || Module.Equals(""))
+                String module = this[TagModule];
+                if (module.Equals(BELNOZA311Name) || module.Equals(""))
                     return BELNOZA311Name;
-                if (Module.Equals(OWS451Name) )
+                if (module.Equals(OWS451Name) )
                     return OWS451Name;
                 else return UnknownModuleName;
             }
