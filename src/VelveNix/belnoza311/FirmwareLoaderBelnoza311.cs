@@ -41,12 +41,12 @@ namespace VelveNix.belnoza311
 
         private void XModemDownloadHandler(object sender, XModemSendEventArgs args)
         {
-            OnFirmwareDownloading(new FirmwareDownloadingEventArgs(args.sentBytes));
+            OnFirmwareDownloading(args.sentBytes);
         }
 
         private void LpcSendingHandler(object sender, LpcSendingEventArgs args)
         {
-            OnFirmwareDownloading(new FirmwareDownloadingEventArgs(args.sentBytes));
+            OnFirmwareDownloading(args.sentBytes);
         }
 
         private void LpcSynchronizingEventHandler(object sender, EventArgs args)
